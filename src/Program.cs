@@ -23,7 +23,7 @@ namespace PageParams
         private static void OutputCsv(Dictionary<string, List<string>> data)
         {
             var d = System.IO.Directory.GetCurrentDirectory();
-            d += @"\page_params.csv";
+            d = System.IO.Path.Combine(d, "page_params.csv");
 
             // CreateText truncates any earlier file; every later write reopens it in append mode.
             using (var s = System.IO.File.CreateText(d))
