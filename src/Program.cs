@@ -22,25 +22,25 @@ namespace PageParams
 
         private static void OutputCsv(Dictionary<string, List<string>> data)
         {
-            var d = System.IO.Directory.GetCurrentDirectory();
-            d = System.IO.Path.Combine(d, "page_params.csv");
+            var path = System.IO.Directory.GetCurrentDirectory();
+            path = System.IO.Path.Combine(path, "page_params.csv");
 
             // CreateText truncates any earlier file; every later write reopens it in append mode.
-            using (var s = System.IO.File.CreateText(d))
+            using (var s = System.IO.File.CreateText(path))
             {
                 s.Write("URL,Parameters\n");
             }
 
             foreach (var url in data.Keys)
             {
-                using (var s = System.IO.File.AppendText(d))
+                using (var s = System.IO.File.AppendText(path))
                 {
                     s.Write(url + ",");
                 }
 
                 foreach (var param in data[url])
                 {
-                    using (var s = System.IO.File.AppendText(d))
+                    using (var s = System.IO.File.AppendText(path))
                     {
                         // Parameters are separated by ';' so the row keeps two CSV columns, with a
                         // trailing ';' after the last one.
@@ -48,13 +48,13 @@ namespace PageParams
                     }
                 }
 
-                using (var s = System.IO.File.AppendText(d))
+                using (var s = System.IO.File.AppendText(path))
                 {
                     s.Write("\n");
                 }
             }
 
-            Console.WriteLine("Complete: {0}", d);
+            Console.WriteLine("Complete: {0}", path);
         }
 
         static void Main(string[] args)
